@@ -1,0 +1,10 @@
+namespace Fake.EventBus.RabbitMQ;
+
+/// <summary>
+/// Queue kinds a broker can declare for subscriptions.
+/// </summary>
+public enum RabbitMqQueueType
+{
+    Classic,
+    Quorum
+}
