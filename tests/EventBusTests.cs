@@ -1,0 +1,112 @@
+using System.Threading.Channels;
+using Fake.EventBus.Distributed;
+using Fake.Messaging.Admin;
+using Fake.Modularity;
+using Fake.RabbitMQ;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using RabbitMQ.Client;
+using Xunit;
+
+namespace Fake.EventBus.RabbitMQ.Tests;
+
+[DependsOn(typeof(FakeEventBusRabbitMqModule))]
+public class TestModule : FakeModule
+{
+}
+
+public record OrderPlaced(string OrderId);
+
+/// <summary>
+/// What the handlers of one test's host received.
+/// </summary>
+public class Inbox
+{
+    public Channel<string> Received { get; } = Channel.CreateUnbounded<string>();
+}
+
+public class OrderPlacedAuditHandler(Inbox inbox) : IEventHandler<OrderPlaced>
+{
+    public Task HandleEventAsync(OrderPlaced eventData) => inbox.Received.Writer.WriteAsync($"audit {eventData.OrderId}").AsTask();
+}
+
+public class OrderPlacedMailHandler(Inbox inbox) : IEventHandler<OrderPlaced>
+{
+    public Task HandleEventAsync(OrderPlaced eventData) => inbox.Received.Writer.WriteAsync($"mail {eventData.OrderId}").AsTask();
+}
+
+/// <summary>
+/// Runs against the broker on localhost; each test has its own exchange and queues.
+/// </summary>
+public sealed class EventBusTests : IAsyncLifetime
+{
+    private readonly string _name = "test-" + Guid.NewGuid().ToString("N");
+    private IHost? _host;
+
+    [Fact]
+    public async Task PublishedEventReachesEveryHandler()
+    {
+        var host = await StartHostAsync();
+
+        await host.Services.GetRequiredService<IDistributedEventBus>().PublishAsync(new OrderPlaced("42"));
+
+        string[] received = [await NextReceivedAsync(), await NextReceivedAsync()];
+        Assert.Equal(["audit 42", "mail 42"], received.Order());
+    }
+
+    [Fact]
+    public async Task SubscriptionsListEventTypeWithRoutingKeyAndHandlers()
+    {
+        var host = await StartHostAsync();
+
+        var subscriptions = host.Services.GetRequiredService<IMessagingDashboardSubscriptionsProvider>().GetSubscriptions();
+
+        var orderPlaced = Assert.Single(subscriptions, s => s.EventType == nameof(OrderPlaced));
+        Assert.Equal(nameof(OrderPlaced), orderPlaced.Routing);
+        Assert.Equal([typeof(OrderPlacedAuditHandler).FullName!, typeof(OrderPlacedMailHandler).FullName!], orderPlaced.Handlers);
+    }
+
+    public Task InitializeAsync() => Task.CompletedTask;
+
+    public async Task DisposeAsync()
+    {
+        if (_host is null)
+        {
+            return;
+        }
+
+        await _host.StopAsync();
+        using (var channel = _host.Services.GetRequiredService<IRabbitMqConnectionPool>().Get(null).CreateModel())
+        {
+            channel.QueueDelete($"{_name}.Queue");
+            channel.QueueDelete($"DLX.{_name}.Queue");
+            channel.ExchangeDelete(_name);
+            channel.ExchangeDelete($"DLX.{_name}");
+        }
+
+        _host.Dispose();
+    }
+
+    private async Task<IHost> StartHostAsync(bool enableDlx = true)
+    {
+        var builder = Host.CreateApplicationBuilder();
+        builder.Configuration.AddInMemoryCollection(new Dictionary<string, string?>
+        {
+            ["RabbitMQ:EventBus:ExchangeName"] = _name,
+            ["RabbitMQ:EventBus:QueueName"] = _name,
+            ["RabbitMQ:EventBus:EnableDlx"] = enableDlx.ToString()
+        });
+        builder.Services.AddSingleton<Inbox>();
+        builder.Services.AddApplication<TestModule>(builder.Configuration);
+        _host = builder.Build();
+        await _host.StartAsync();
+        return _host;
+    }
+
+    private async Task<string> NextReceivedAsync()
+    {
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+        return await _host!.Services.GetRequiredService<Inbox>().Received.Reader.ReadAsync(timeout.Token);
+    }
+}
