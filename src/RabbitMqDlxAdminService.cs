@@ -254,8 +254,9 @@ public class RabbitMqDlxAdminService : IMessagingDlxAdminService, IDisposable
             keys is List<object> routingKeys &&
             routingKeys.Count > 0)
         {
-            // Uses the first routing key of the most recent death record.
-            return routingKeys[0]?.ToString();
+            // Uses the first routing key of the most recent death record; the client hands its
+            // strings as UTF-8 bytes.
+            return routingKeys[0] is byte[] bytes ? Encoding.UTF8.GetString(bytes) : routingKeys[0]?.ToString();
         }
 
         if (death.TryGetValue("routing-key", out var key))

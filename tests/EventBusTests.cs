@@ -18,6 +18,8 @@ public class TestModule : FakeModule
 
 public record OrderPlaced(string OrderId);
 
+public record PaymentFailed(string OrderId);
+
 /// <summary>
 /// What the handlers of one test's host received.
 /// </summary>
@@ -34,6 +36,15 @@ public class OrderPlacedAuditHandler(Inbox inbox) : IEventHandler<OrderPlaced>
 public class OrderPlacedMailHandler(Inbox inbox) : IEventHandler<OrderPlaced>
 {
     public Task HandleEventAsync(OrderPlaced eventData) => inbox.Received.Writer.WriteAsync($"mail {eventData.OrderId}").AsTask();
+}
+
+public class PaymentFailedHandler(Inbox inbox) : IEventHandler<PaymentFailed>
+{
+    public async Task HandleEventAsync(PaymentFailed eventData)
+    {
+        await inbox.Received.Writer.WriteAsync($"payment {eventData.OrderId}");
+        throw new InvalidOperationException("payment service down");
+    }
 }
 
 /// <summary>
@@ -65,6 +76,41 @@ public sealed class EventBusTests : IAsyncLifetime
         var orderPlaced = Assert.Single(subscriptions, s => s.EventType == nameof(OrderPlaced));
         Assert.Equal(nameof(OrderPlaced), orderPlaced.Routing);
         Assert.Equal([typeof(OrderPlacedAuditHandler).FullName!, typeof(OrderPlacedMailHandler).FullName!], orderPlaced.Handlers);
+    }
+
+    [Fact]
+    public async Task FailedEventIsDeadLetteredThenRequeuedAndDiscarded()
+    {
+        var host = await StartHostAsync();
+        var admin = host.Services.GetRequiredService<IMessagingDlxAdminService>();
+
+        await host.Services.GetRequiredService<IDistributedEventBus>().PublishAsync(new PaymentFailed("7"));
+        Assert.Equal("payment 7", await NextReceivedAsync());
+
+        var message = await NextDeadLetterAsync(admin);
+        Assert.True(Guid.TryParse(message.EventId, out _));
+        Assert.Equal(nameof(PaymentFailed), message.MessageType);
+        Assert.Equal("""{"OrderId":"7"}""", message.Body);
+        Assert.Equal("rejected", message.Reason);
+        Assert.Equal($"DLX.{_name}", message.SourceExchange);
+
+        await admin.RequeueAsync(message.Id);
+        Assert.Equal("payment 7", await NextReceivedAsync());
+
+        var deadAgain = await NextDeadLetterAsync(admin);
+        await admin.DiscardAsync(deadAgain.Id);
+        Assert.Empty(await admin.GetMessagesAsync());
+        await Assert.ThrowsAsync<InvalidOperationException>(() => admin.RequeueAsync(deadAgain.Id));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => admin.DiscardAsync(message.Id));
+    }
+
+    [Fact]
+    public async Task DlxAdminIsUnavailableWhenDlxIsDisabled()
+    {
+        var admin = (await StartHostAsync(enableDlx: false)).Services.GetRequiredService<IMessagingDlxAdminService>();
+
+        Assert.False(admin.IsAvailable);
+        Assert.Empty(await admin.GetMessagesAsync());
     }
 
     public Task InitializeAsync() => Task.CompletedTask;
@@ -108,5 +154,21 @@ public sealed class EventBusTests : IAsyncLifetime
     {
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
         return await _host!.Services.GetRequiredService<Inbox>().Received.Reader.ReadAsync(timeout.Token);
+    }
+
+    private static async Task<MessagingDlxMessageDto> NextDeadLetterAsync(IMessagingDlxAdminService admin)
+    {
+        for (var attempt = 0; attempt < 100; attempt++)
+        {
+            var messages = await admin.GetMessagesAsync();
+            if (messages.Count > 0)
+            {
+                return Assert.Single(messages);
+            }
+
+            await Task.Delay(100);
+        }
+
+        throw new TimeoutException("No message reached the dead-letter queue.");
     }
 }
