@@ -37,7 +37,7 @@ public class RabbitMqDlxAdminService : IMessagingDlxAdminService, IDisposable
         _exchangeName = _options.ExchangeName;
         // Trailing dots are trimmed before ".Queue" is appended; for example "Orders." and
         // "Orders" both become "Orders.Queue".
-        _queueName = (_options.QueueName ?? applicationInfo.ApplicationName).TrimEnd('.') + ".Queue";
+        _queueName = _options.GetSubscriptionQueueName(applicationInfo);
         _dlxQueueName = RabbitMqDlxNames.Queue(_queueName);
     }
 

@@ -47,8 +47,7 @@ public class RabbitMqEventBus : IPhysicalDistributedEventBus, IHostedService
         _scopeFactory = scopeFactory;
         _telemetry = telemetry;
         _logger = logger;
-        // Named as RabbitMqDlxAdminService names it.
-        _queueName = (_options.QueueName ?? applicationInfo.ApplicationName).TrimEnd('.') + ".Queue";
+        _queueName = _options.GetSubscriptionQueueName(applicationInfo);
     }
 
     public Task StartAsync(CancellationToken cancellationToken)
@@ -64,11 +63,12 @@ public class RabbitMqEventBus : IPhysicalDistributedEventBus, IHostedService
         {
             var dlxExchange = RabbitMqDlxNames.Exchange(_options.ExchangeName);
             var dlxQueue = RabbitMqDlxNames.Queue(_queueName);
+            var dlxRoutingKey = RabbitMqDlxNames.RoutingKey(_queueName);
             _channel.ExchangeDeclare(dlxExchange, ExchangeType.Direct, durable: true);
             _channel.QueueDeclare(dlxQueue, durable: true, exclusive: false, autoDelete: false);
-            _channel.QueueBind(dlxQueue, dlxExchange, RabbitMqDlxNames.RoutingKey(_queueName));
+            _channel.QueueBind(dlxQueue, dlxExchange, dlxRoutingKey);
             arguments["x-dead-letter-exchange"] = dlxExchange;
-            arguments["x-dead-letter-routing-key"] = RabbitMqDlxNames.RoutingKey(_queueName);
+            arguments["x-dead-letter-routing-key"] = dlxRoutingKey;
         }
 
         _channel.QueueDeclare(_queueName, durable: true, exclusive: false, autoDelete: false, arguments);

@@ -20,4 +20,13 @@ public class RabbitMqEventBusOptions
     public string? ConnectionName { get; set; }
 
     public RabbitMqQueueType QueueType { get; set; }
+
+    /// <summary>
+    /// The subscription queue that the event bus declares and the DLX admin service derives its
+    /// dead-letter queue from, so both use one name.
+    /// </summary>
+    internal string GetSubscriptionQueueName(IApplicationInfo applicationInfo)
+    {
+        return (QueueName ?? applicationInfo.ApplicationName).TrimEnd('.') + ".Queue";
+    }
 }

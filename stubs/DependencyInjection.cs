@@ -38,11 +38,12 @@ public static class FakeServiceCollectionExtensions
     /// </summary>
     public static void AddAssemblyByConvention(this IServiceCollection services, Assembly assembly)
     {
+        var exposingActions = ExposingActions.GetOrCreateValue(services);
         foreach (var type in assembly.GetTypes().Where(t => t is { IsClass: true, IsAbstract: false, IsGenericTypeDefinition: false }
                      && typeof(ITransientDependency).IsAssignableFrom(t)))
         {
             var context = new OnServiceExposingContext(type);
-            ExposingActions.GetOrCreateValue(services).ForEach(action => action(context));
+            exposingActions.ForEach(action => action(context));
             foreach (var service in context.ExposedServices)
             {
                 if (service.ServiceKey is null)
