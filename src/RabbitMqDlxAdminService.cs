@@ -107,6 +107,7 @@ public class RabbitMqDlxAdminService : IMessagingDlxAdminService, IDisposable
 
     public Task RequeueAsync(string messageId, CancellationToken cancellationToken = default)
     {
+        EnsureChannel();
         // The entry is removed before publishing, so if the publish fails the message is no longer
         // tracked here.
         if (!_pending.TryRemove(messageId, out var pending))
@@ -114,7 +115,6 @@ public class RabbitMqDlxAdminService : IMessagingDlxAdminService, IDisposable
             throw new InvalidOperationException($"DLX message {messageId} is not in the current preview set. Call GetMessages first.");
         }
 
-        EnsureChannel();
         lock (_sync)
         {
             // The routing key from the first x-death entry is tried first, since the key on the
@@ -147,12 +147,12 @@ public class RabbitMqDlxAdminService : IMessagingDlxAdminService, IDisposable
 
     public Task DiscardAsync(string messageId, CancellationToken cancellationToken = default)
     {
+        EnsureChannel();
         if (!_pending.TryRemove(messageId, out var pending))
         {
             throw new InvalidOperationException($"DLX message {messageId} is not in the current preview set. Call GetMessages first.");
         }
 
-        EnsureChannel();
         lock (_sync)
         {
             _channel!.BasicAck(pending.DeliveryTag, multiple: false);
@@ -190,8 +190,9 @@ public class RabbitMqDlxAdminService : IMessagingDlxAdminService, IDisposable
             }
 
             _channel?.Dispose();
-            // A new channel cannot ack tags from the old one, so held messages that came from a
-            // closed channel cannot be settled here.
+            // A new channel cannot ack tags from the old one, and the broker has already returned
+            // the messages held on a closed channel, so their preview ids are dropped.
+            _pending.Clear();
             _channel = _connectionPool.Get(_options.ConnectionName).CreateModel();
         }
     }
@@ -261,7 +262,7 @@ public class RabbitMqDlxAdminService : IMessagingDlxAdminService, IDisposable
 
         if (death.TryGetValue("routing-key", out var key))
         {
-            return key?.ToString();
+            return key is byte[] keyBytes ? Encoding.UTF8.GetString(keyBytes) : key?.ToString();
         }
 
         return null;
@@ -341,7 +342,7 @@ public class RabbitMqDlxAdminService : IMessagingDlxAdminService, IDisposable
             deaths[0] is Dictionary<string, object> death &&
             death.TryGetValue("reason", out var reason))
         {
-            return reason?.ToString();
+            return reason is byte[] bytes ? Encoding.UTF8.GetString(bytes) : reason?.ToString();
         }
 
         return null;

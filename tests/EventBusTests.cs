@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Threading.Channels;
 using Fake.EventBus.Distributed;
 using Fake.Messaging.Admin;
@@ -98,6 +99,12 @@ public sealed class EventBusTests : IAsyncLifetime
         Assert.Equal("payment 7", await NextReceivedAsync());
 
         var deadAgain = await NextDeadLetterAsync(admin);
+        // When the admin's channel closes, the broker takes back the held message: its id is stale
+        // and the next preview holds it again.
+        var channelField = typeof(RabbitMqDlxAdminService).GetField("_channel", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        ((IModel)channelField.GetValue(admin)!).Close();
+        await Assert.ThrowsAsync<InvalidOperationException>(() => admin.RequeueAsync(deadAgain.Id));
+        deadAgain = await NextDeadLetterAsync(admin);
         await admin.DiscardAsync(deadAgain.Id);
         Assert.Empty(await admin.GetMessagesAsync());
         await Assert.ThrowsAsync<InvalidOperationException>(() => admin.RequeueAsync(deadAgain.Id));
