@@ -5,7 +5,6 @@ using Microsoft.Extensions.Options;
 using Microsoft.Extensions.Logging;
 using Fake.RabbitMQ;
 using RabbitMQ.Client;
-using RabbitMQ.Client.Events;
 
 namespace Fake.EventBus.RabbitMQ;
 
