@@ -49,8 +49,8 @@ public class RabbitMqEventBusTopology : IMessagingDashboardSubscriptionsProvider
             // when no keyed handler exists for this type.
             if (handlers.Count == 0)
             {
-                var openHandlerType = typeof(IEventHandler<>).MakeGenericType(eventType);
-                handlers = scope.ServiceProvider.GetServices(openHandlerType)
+                var handlerType = typeof(IEventHandler<>).MakeGenericType(eventType);
+                handlers = scope.ServiceProvider.GetServices(handlerType)
                     .Where(h => h is not null)
                     .Select(h => FormatHandlerType(h!))
                     .Distinct(StringComparer.Ordinal)
